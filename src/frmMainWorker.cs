@@ -25,7 +25,7 @@ namespace PartRouterAppDownloader
             }
             dataInt = dataInt << 8 | cmd[start+3];
             dataInt = dataInt << 8 | cmd[start + 2];
-            dataInt = cmd[start + 1];
+            dataInt = dataInt << 8 | cmd[start + 1];
             result = data;
             result /= (float)100.0;
             result += dataInt;
@@ -52,7 +52,7 @@ namespace PartRouterAppDownloader
             result = result << 8 | cmd[start + 3];
             result = result << 8 | cmd[start + 2];
             result = result << 8 | cmd[start + 1];
-            result = cmd[start];
+            result = result << 8 | cmd[start];
             return result;  
         }
 

@@ -302,6 +302,8 @@ namespace PartRouterAppDownloader
                 Debug.Print("Frm Overflow,{0} count:{1}", FrmIndex, FrmCount);
                 return;
             }
+            // This packet's offset in the file. For example, index 2 gives 2 * 1024 = 2048.
+            BinWritedLen = frmIndex * FrmSize;
             if ((BIN_BUFF.Length - BinWritedLen) < FrmSize)
             {
                 frmDataSize = (uint)BIN_BUFF.LongLength - BinWritedLen;
@@ -311,8 +313,6 @@ namespace PartRouterAppDownloader
             {
                 frmDataSize = FrmSize;
             }
-            // This packet's offset in the file. For example, index 2 gives 2 * 1024 = 2048.
-            BinWritedLen = frmIndex * FrmSize;
             // The 6 extra bytes hold the length and index header.
             packCmd = new byte[frmDataSize + 6];
 
@@ -357,6 +357,11 @@ namespace PartRouterAppDownloader
         /// </summary>
         private void timer1_Tick(object sender, EventArgs e)
         {
+            //Mono下串口不触发DataReceived事件，由定时器读取已收到的数据
+            if (Type.GetType("Mono.Runtime") != null && serialPort1.IsOpen && serialPort1.BytesToRead > 0)
+            {
+                serialPort1_DataReceived(serialPort1, null);
+            }
             //解析命令
             SortedList<int, FactoryCommand.CmdTag> cmdList = new SortedList<int, FactoryCommand.CmdTag>();
             if (UartCmdBuf.BufferLength < 8)

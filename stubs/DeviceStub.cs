@@ -43,7 +43,8 @@ namespace PartRouterAppDownloader
                     return 1;
                 }
                 byte state = index == errorIndex ? CommandState.CMD_STATE_ERROR : CommandState.CMD_STATE_SUCCESS;
-                port.Write(FactoryCommand.BuildCmd(CommandType.CMD_TYPE_E1, CommandCode.CMD_TYPE_E1.CMD_CODE_10, state, new byte[0]), 0, 8);
+                byte[] answer = FactoryCommand.BuildCmd(CommandType.CMD_TYPE_E1, CommandCode.CMD_TYPE_E1.CMD_CODE_10, state, new byte[0]);
+                port.Write(answer, 0, answer.Length);
                 if (index == errorIndex)
                 {
                     Console.WriteLine("数据包{0}回复错误，停止下载", index);

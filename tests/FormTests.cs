@@ -16,14 +16,14 @@ namespace PartRouterAppDownloader.Tests
     /// The program's window run as Program.Main runs it, on a thread of its own, with its port on
     /// one end of a socat pseudo-terminal pair; the tests play the device on the other end.
     /// </summary>
-    public class Program : IDisposable
+    public class RunningProgram : IDisposable
     {
         public frmMain Form;
         public readonly SerialPort Device;
         public readonly string ToolPort;
         readonly Process socat;
 
-        public Program()
+        public RunningProgram()
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             ToolPort = Path.Combine(dir, "tool");
@@ -81,7 +81,8 @@ namespace PartRouterAppDownloader.Tests
         }
 
         /// <summary>
-        /// Waits for the message box that is shown, closes it and returns its text.
+        /// Waits for the message box that is shown, closes it and returns its text (Mono's message
+        /// box form keeps it in msgbox_text).
         /// </summary>
         public string Message()
         {
@@ -134,11 +135,11 @@ namespace PartRouterAppDownloader.Tests
         }
     }
 
-    public class FormTests : IClassFixture<Program>
+    public class FormTests : IClassFixture<RunningProgram>
     {
-        readonly Program program;
+        readonly RunningProgram program;
 
-        public FormTests(Program program)
+        public FormTests(RunningProgram program)
         {
             this.program = program;
         }
@@ -146,6 +147,12 @@ namespace PartRouterAppDownloader.Tests
         static byte[] File2500()
         {
             return Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
+        }
+
+        [Fact]
+        public void StartListsTheSerialPortsInTheBox()
+        {
+            Assert.Equal(SerialPort.GetPortNames(), program.Ui(() => ((ComboBox)program.Form.Controls["cmbComList"]).Items.Cast<string>().ToArray()));
         }
 
         [Fact]

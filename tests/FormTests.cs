@@ -119,12 +119,9 @@ namespace PartRouterAppDownloader.Tests
         public IList<FactoryCommand.CmdTag> Receive()
         {
             Thread.Sleep(1500);
-            FactoryCommand.CmdBufTag buf = new FactoryCommand.CmdBufTag();
-            buf.BufferData = new byte[Device.BytesToRead];
-            buf.BufferLength = buf.BufferData.Length > 0 ? Device.Read(buf.BufferData, 0, buf.BufferData.Length) : 0;
-            SortedList<int, FactoryCommand.CmdTag> cmdList = new SortedList<int, FactoryCommand.CmdTag>();
-            FactoryCommand.ParseCmd(buf, ref cmdList);
-            return cmdList.Values;
+            byte[] data = new byte[Device.BytesToRead];
+            int read = data.Length > 0 ? Device.Read(data, 0, data.Length) : 0;
+            return HelperTests.Parse(data.Take(read).ToArray());
         }
 
         public void Dispose()

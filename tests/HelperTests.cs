@@ -43,7 +43,7 @@ namespace PartRouterAppDownloader.Tests
             Assert.Equal(new byte[] { 0x55, 17, 0, 0xE1, 0x10, 0x02, 2, (byte)'a', (byte)'b', 0x45, 0x23, 0x01, 0x00, 9, 8 }, frame.Take(15));
         }
 
-        static IList<FactoryCommand.CmdTag> Parse(params byte[][] parts)
+        internal static IList<FactoryCommand.CmdTag> Parse(params byte[][] parts)
         {
             FactoryCommand.CmdBufTag buf = new FactoryCommand.CmdBufTag();
             buf.BufferData = parts.SelectMany(p => p).ToArray();

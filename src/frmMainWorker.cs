@@ -21,7 +21,7 @@ namespace PartRouterAppDownloader
             if ((data & 0x80) != 0)
             {
                 dataPN = 1;
-                data = -data;
+                data &= 0x7F;
             }
             dataInt = dataInt << 8 | cmd[start+3];
             dataInt = dataInt << 8 | cmd[start + 2];
@@ -42,8 +42,8 @@ namespace PartRouterAppDownloader
         /// </summary>
         public static DateTime ParseCmdDataToDateTime(byte[] cmd, int start)
         {
-            string str = "20{0}-{1}-{2} {3}:{4}:{5}";
-            DateTime dateTime = DateTime.Parse(string.Format(str, cmd[start + 5], cmd[start + 4], cmd[start + 3], cmd[start + 2], cmd[start + 1], cmd[start]));
+            string str = "{0}-{1}-{2} {3}:{4}:{5}";
+            DateTime dateTime = DateTime.Parse(string.Format(str, 2000 + cmd[start + 5], cmd[start + 4], cmd[start + 3], cmd[start + 2], cmd[start + 1], cmd[start]));
             return dateTime;
         }
         public static int ParseCmdDataToInt(byte[] cmd, int start)

@@ -11,6 +11,7 @@ namespace PartRouterAppDownloader.Tests
         public void HelperCallsGiveWhatTheirNamesSay()
         {
             Assert.Equal(300.34f, Command.ParseCmdDataToFloat(new byte[] { 34, 0x2C, 0x01, 0 }, 0));
+            Assert.Equal(-300.34f, Command.ParseCmdDataToFloat(new byte[] { 0x80 | 34, 0x2C, 0x01, 0 }, 0));
             byte[] bytes = new byte[7];
             Command.Int32ToByteArray_LitMode(ref bytes, 0x12345678, 1);
             Assert.Equal(0x12345678, Command.ByteArrayToInt32(bytes, 1));

@@ -242,14 +242,22 @@ namespace PartRouterAppDownloader
             BinWritedLen = 0;
             if (btnComOp.Text == "打开")
             {
-                btnComOp.Text = "关闭";
                 // If the combo box is empty, the previously set PortName is kept.
                 if (!string.IsNullOrEmpty(cmbComList.Text))
                 {
                     serialPort1.PortName = cmbComList.Text;
                 }
                 serialPort1.BaudRate = 115200;
-                serialPort1.Open();
+                // A port that is busy, missing or misnamed stays closed and the text stays 打开.
+                try
+                {
+                    serialPort1.Open();
+                    btnComOp.Text = "关闭";
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
             }
             else
             {

@@ -175,6 +175,13 @@ namespace PartRouterAppDownloader.Tests
             Assert.False(port.IsOpen);
             Assert.Equal("打开", program.Text("btnComOp"));
 
+            frmMain.BIN_BUFF = File2500();
+            program.Ui(() => program.Form.Controls["cmbComList"].Text = program.ToolPort + "-missing");
+            program.Click("btnComOp");
+            Assert.NotNull(program.Message());
+            Assert.False(port.IsOpen);
+            Assert.Equal("打开", program.Text("btnComOp"));
+
             program.Open(File2500());
             Assert.True(port.IsOpen);
             Assert.Equal(program.ToolPort, port.PortName);

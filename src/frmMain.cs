@@ -81,6 +81,8 @@ namespace PartRouterAppDownloader
             public int TimerCounter;
         }
         public static FactoryCommand.CmdBufTag UartCmdBuf;
+        //串口事件线程与定时器共用UartCmdBuf，读写时加锁
+        static object UartCmdBufLock = new object();
 
         byte[] timer_cmd;
         TimerStruct TimerCfg;
@@ -277,19 +279,22 @@ namespace PartRouterAppDownloader
             byte[] tempCmdBuf = new byte[recvBytes];
 
 
-            /////清空命令缓冲区数据
-            if (UartCmdBuf.BufferLength + recvBytes >= 2048)
+            lock (UartCmdBufLock)
             {
-                UartCmdBuf.BufferLength = 0;
-            }
-            /////保存接收到的数据
-            for (index = 0; index < recvBytes; index++)
-            {
-                tempCmdBuf[index] = Convert.ToByte(serialPort1.ReadByte());
-                UartCmdBuf.BufferData[UartCmdBuf.BufferLength + index] = tempCmdBuf[index];
+                /////清空命令缓冲区数据
+                if (UartCmdBuf.BufferLength + recvBytes >= 2048)
+                {
+                    UartCmdBuf.BufferLength = 0;
+                }
+                /////保存接收到的数据
+                for (index = 0; index < recvBytes; index++)
+                {
+                    tempCmdBuf[index] = Convert.ToByte(serialPort1.ReadByte());
+                    UartCmdBuf.BufferData[UartCmdBuf.BufferLength + index] = tempCmdBuf[index];
 
+                }
+                UartCmdBuf.BufferLength += recvBytes;
             }
-            UartCmdBuf.BufferLength += recvBytes;
         }
 
         /// <summary>
@@ -372,19 +377,24 @@ namespace PartRouterAppDownloader
             }
             //解析命令
             SortedList<int, FactoryCommand.CmdTag> cmdList = new SortedList<int, FactoryCommand.CmdTag>();
-            if (UartCmdBuf.BufferLength < 8)
+            // The lock is held until the commands are handled, so bytes that arrive meanwhile are
+            // not cleared by Parse.
+            lock (UartCmdBufLock)
             {
-                return;
-            }
-            FactoryCommand.ParseCmd(UartCmdBuf, ref cmdList);
-            UpdateClass.AddDebugMsg("解析到命令数：" + cmdList.Count);
-            for (int i = 0; i < cmdList.Count; i++)
-            {
+                if (UartCmdBuf.BufferLength < 8)
+                {
+                    return;
+                }
+                FactoryCommand.ParseCmd(UartCmdBuf, ref cmdList);
+                UpdateClass.AddDebugMsg("解析到命令数：" + cmdList.Count);
+                for (int i = 0; i < cmdList.Count; i++)
+                {
 
-                Debug.Print("CmdType:{0:X2} CmdCode:{1:X2} ParamLen:{2} State:{3}", cmdList[i].CmdType, cmdList[i].CmdCode, cmdList[i].ParamLen, cmdList[i].CmdState);
-                // Parse resets the receive buffer length before each command is handled.
-                ParseCmdType.Parse(cmdList[i]);
+                    Debug.Print("CmdType:{0:X2} CmdCode:{1:X2} ParamLen:{2} State:{3}", cmdList[i].CmdType, cmdList[i].CmdCode, cmdList[i].ParamLen, cmdList[i].CmdState);
+                    // Parse resets the receive buffer length before each command is handled.
+                    ParseCmdType.Parse(cmdList[i]);
 
+                }
             }
             cmdList.Clear();
         }
@@ -408,9 +418,10 @@ namespace PartRouterAppDownloader
         {
             if (e.Cancel == false)
             {
-                // FrmCount is computed when the port is opened. A file chosen while the port is
-                // open does not change it.
+                // FrmCount is also computed here, so a file chosen while the port is open is
+                // counted by its own length.
                 BIN_BUFF = File.ReadAllBytes(openFileDialog1.FileName);
+                FrmCount = ((uint)BIN_BUFF.Length + FrmSize - 1) / FrmSize;
             }
         }
     }

@@ -43,7 +43,8 @@ namespace PartRouterAppDownloader.Tests
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            loaded.WaitOne();
+            // A window that can't open (no display, say) fails the tests instead of hanging them.
+            Assert.True(loaded.WaitOne(30000), "the window did not open");
         }
 
         public T Ui<T>(Func<T> f)

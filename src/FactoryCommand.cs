@@ -262,8 +262,8 @@ namespace PartRouterAppDownloader
 
             ByteArrayUnion(ref CmdMsg, data, (nameHexArray.Length + 5), data.Length);
 
-            // Transfer commands are always sent with status 0x02.
-            return (BuildCmd(cmdType, cmd, 0x02, CmdMsg));
+            // Transfer commands are always sent with status SEND (0x02).
+            return (BuildCmd(cmdType, cmd, CommandState.CMD_STATE_SEND, CmdMsg));
         }
 
 

@@ -215,8 +215,8 @@ namespace PartRouterAppDownloader
             Control.CheckForIllegalCrossThreadCalls = false;
             cmbComList.DataSource = (string[])SerialPort.GetPortNames();
             UartCmdBuf.BufferLength = 0;
-            // The 2048 size must match the overflow check in serialPort1_DataReceived.
-            UartCmdBuf.BufferData = new byte[2048];
+            // The size must match the overflow check in serialPort1_DataReceived.
+            UartCmdBuf.BufferData = new byte[FactoryCommand.UART_CMD_BUFFER_LENGTH];
             // These keys are looked up by name in WriteUartCmd and UpdateClass.AddDebugMsg. The
             // registration must happen before any bytes are parsed.
             PublictObjectList.Add("MsgArea", txtMsg);
@@ -282,7 +282,7 @@ namespace PartRouterAppDownloader
             lock (UartCmdBufLock)
             {
                 /////清空命令缓冲区数据
-                if (UartCmdBuf.BufferLength + recvBytes >= 2048)
+                if (UartCmdBuf.BufferLength + recvBytes >= FactoryCommand.UART_CMD_BUFFER_LENGTH)
                 {
                     UartCmdBuf.BufferLength = 0;
                 }
@@ -381,7 +381,7 @@ namespace PartRouterAppDownloader
             // not cleared by Parse.
             lock (UartCmdBufLock)
             {
-                if (UartCmdBuf.BufferLength < 8)
+                if (UartCmdBuf.BufferLength < FactoryCommand.UART_CMD_MIN_LENGTH)
                 {
                     return;
                 }

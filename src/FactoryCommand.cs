@@ -21,7 +21,7 @@ namespace PartRouterAppDownloader
         {
             for (int i = 0; i < destByte.Length; i++)
             {
-                destByte[i] = (byte)0;
+                destByte[i] = 0;
             }
         }
 
@@ -140,7 +140,6 @@ namespace PartRouterAppDownloader
         private static ushort CRC16(byte[] cmd, int lenth)
         {
             int index = 0;
-            byte[] temp = new byte[2];
             ushort crc = 0xffff;
 
             // Table-driven CRC seeded with 0xFFFF: the high byte of the running value is XORed
@@ -345,8 +344,8 @@ namespace PartRouterAppDownloader
             gCmd.CmdState = CmdData[5];
 
             // The received CRC is read high byte first, matching how BuildCmd writes it.
-            gCmd.CRC = (int)(CmdData[CmdData.Length - 2]);
-            gCmd.CRC = (int)((gCmd.CRC << 8) | (int)(CmdData[CmdData.Length - 1]));
+            gCmd.CRC = CmdData[CmdData.Length - 2];
+            gCmd.CRC = (gCmd.CRC << 8) | CmdData[CmdData.Length - 1];
 
             //---------------------------------------------------------------------------
             //取得参数

@@ -213,7 +213,7 @@ namespace PartRouterAppDownloader
             // Turns off the check that throws when a control is used from a thread other than the
             // one that created it. The DataReceived handler runs on the serial port's thread.
             Control.CheckForIllegalCrossThreadCalls = false;
-            cmbComList.DataSource = (string[])SerialPort.GetPortNames();
+            cmbComList.DataSource = SerialPort.GetPortNames();
             UartCmdBuf.BufferLength = 0;
             // The size must match the overflow check in serialPort1_DataReceived.
             UartCmdBuf.BufferData = new byte[FactoryCommand.UART_CMD_BUFFER_LENGTH];
@@ -276,7 +276,6 @@ namespace PartRouterAppDownloader
             // This is a snapshot. Bytes that arrive after it are read in a later event.
             int recvBytes = serialPort1.BytesToRead;
             int index = 0;
-            byte[] tempCmdBuf = new byte[recvBytes];
 
 
             lock (UartCmdBufLock)
@@ -289,8 +288,7 @@ namespace PartRouterAppDownloader
                 /////保存接收到的数据
                 for (index = 0; index < recvBytes; index++)
                 {
-                    tempCmdBuf[index] = Convert.ToByte(serialPort1.ReadByte());
-                    UartCmdBuf.BufferData[UartCmdBuf.BufferLength + index] = tempCmdBuf[index];
+                    UartCmdBuf.BufferData[UartCmdBuf.BufferLength + index] = Convert.ToByte(serialPort1.ReadByte());
 
                 }
                 UartCmdBuf.BufferLength += recvBytes;

@@ -103,8 +103,7 @@ namespace PartRouterAppDownloader
     {
         public static void ParseCmdCode(FactoryCommand.CmdTag cmd)
         {
-            byte code = cmd.CmdCode;
-            switch (code)
+            switch (cmd.CmdCode)
             {
                 case CommandCode.CMD_TYPE_E0.CMD_CODE_00:
                     // Sync handshake. On the device's SEND, the counters are reset and SUCCESS is

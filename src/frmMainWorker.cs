@@ -27,7 +27,7 @@ namespace PartRouterAppDownloader
             dataInt = dataInt << 8 | cmd[start + 2];
             dataInt = dataInt << 8 | cmd[start + 1];
             result = data;
-            result /= (float)100.0;
+            result /= 100.0f;
             result += dataInt;
             if (dataPN == 1)
             {
@@ -43,8 +43,7 @@ namespace PartRouterAppDownloader
         public static DateTime ParseCmdDataToDateTime(byte[] cmd, int start)
         {
             string str = "{0}-{1}-{2} {3}:{4}:{5}";
-            DateTime dateTime = DateTime.Parse(string.Format(str, 2000 + cmd[start + 5], cmd[start + 4], cmd[start + 3], cmd[start + 2], cmd[start + 1], cmd[start]));
-            return dateTime;
+            return DateTime.Parse(string.Format(str, 2000 + cmd[start + 5], cmd[start + 4], cmd[start + 3], cmd[start + 2], cmd[start + 1], cmd[start]));
         }
         public static int ParseCmdDataToInt(byte[] cmd, int start)
         {

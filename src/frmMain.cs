@@ -315,10 +315,6 @@ namespace PartRouterAppDownloader
             }
             // This packet's offset in the file. For example, index 2 gives 2 * 1024 = 2048.
             BinWritedLen = frmIndex * FrmSize;
-            if ((BIN_BUFF.Length - BinWritedLen) < FrmSize)
-            {
-                frmDataSize = (uint)BIN_BUFF.LongLength - BinWritedLen;
-            }
             frmDataSize = (uint)BIN_BUFF.LongLength - BinWritedLen;
             if (frmDataSize > FrmSize)
             {
